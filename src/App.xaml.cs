@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MagicBrake.Win;
+
+public partial class App : Application
+{
+}
