@@ -304,11 +304,13 @@ public partial class MainWindow : Window
             // from stalling on a full buffer.
             proc.BeginOutputReadLine();
             proc.BeginErrorReadLine();
+            // Cancelling kills the encoder. Declared after proc, this is disposed before it.
+            using var killOnCancel = token.Register(() => proc.Kill());
 
             // Basic wait loop that respects cancellation
             while (!proc.HasExited)
             {
-                // Cancelling stops this wait. The Delay below also throws
+                // Cancelling kills the encoder and stops this wait. The Delay below also throws
                 // OperationCanceledException, which StartButton_Click reports as "Operation
                 // cancelled".
                 token.ThrowIfCancellationRequested();
