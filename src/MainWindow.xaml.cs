@@ -215,6 +215,10 @@ public partial class MainWindow : Window
 
         StartButton.IsEnabled = false;
         CancelButton.IsEnabled = true;
+        // The batch walks _files by index, so removing or clearing entries while it runs would
+        // shift the rest and skip files. Adding only appends, so it stays open.
+        RemoveSelectedButton.IsEnabled = false;
+        ClearButton.IsEnabled = false;
         _cts = new CancellationTokenSource();
 
         ProgressBar.Value = 0;
@@ -256,6 +260,8 @@ public partial class MainWindow : Window
         {
             StartButton.IsEnabled = true;
             CancelButton.IsEnabled = false;
+            RemoveSelectedButton.IsEnabled = true;
+            ClearButton.IsEnabled = true;
             // This is cleared so a Cancel click after the batch ends does nothing.
             _cts = null;
         }
@@ -271,6 +277,12 @@ public partial class MainWindow : Window
         // GetDirectoryName returns null for a root path, so the current directory is used instead.
         var dir = Path.GetDirectoryName(input) ?? Environment.CurrentDirectory;
         var name = Path.GetFileNameWithoutExtension(input);
+        // Queued inputs that differ only in extension would share one output, so each keeps its
+        // extension in the name: "clip.mkv" and "clip.avi" become "clip-mkv-hb.mp4" and
+        // "clip-avi-hb.mp4".
+        if (_files.Any(f => f != input && string.Equals(Path.ChangeExtension(f, null),
+                Path.ChangeExtension(input, null), StringComparison.OrdinalIgnoreCase)))
+            name += "-" + Path.GetExtension(input).TrimStart('.');
         // For example, "D:\v\clip.mkv" becomes "D:\v\clip-hb.mp4". The suffix keeps an .mp4 input
         // from being chosen as its own output.
         return Path.Combine(dir, $"{name}-hb.mp4");
@@ -316,6 +328,8 @@ public partial class MainWindow : Window
                 token.ThrowIfCancellationRequested();
                 await Task.Delay(200, token);
             }
+            // The encoder has exited. This wait returns once its last output lines reach the log.
+            proc.WaitForExit();
 
             // A nonzero exit throws, which ends the whole batch. The remaining files are not
             // attempted.
