@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 
         if (added)
         {
-            ((System.ComponentModel.ICollectionView)FilesListView.Items).Refresh();
+            FilesListView.Items.Refresh();
         }
 
         StatusText.Text = "Ready";
@@ -159,7 +159,7 @@ public partial class MainWindow : Window
 
         if (added)
         {
-            ((System.ComponentModel.ICollectionView)FilesListView.Items).Refresh();
+            FilesListView.Items.Refresh();
         }
     }
 
@@ -386,12 +386,12 @@ public partial class MainWindow : Window
             _files.Remove(item);  // mutate the collection
         }
 
-        ((System.ComponentModel.ICollectionView)FilesListView.Items).Refresh();
+        FilesListView.Items.Refresh();
     }
 
     private void ClearButton_Click(object sender, RoutedEventArgs e)
     {
         _files.Clear();
-        ((System.ComponentModel.ICollectionView)FilesListView.Items).Refresh();
+        FilesListView.Items.Refresh();
     }
 }
